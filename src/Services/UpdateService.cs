@@ -1,0 +1,188 @@
+using System.IO;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Windows;
+using GreenPDF.Windows;
+
+using System.Security.Cryptography.X509Certificates;
+
+namespace GreenPDF.Services;
+
+public static class UpdateService
+{
+    private const string ManifestUrl = "https://brinovik.example/software/GreenPDF/manifest.json";
+    private const string PublisherCertThumbprint = "14A7221FEBF96AE83D84444B48BF20304AD71107";
+
+    /// <summary>
+    /// Fetches the update manifest. Returns null on network error or parse failure.
+    /// </summary>
+    public static async Task<UpdateInfo?> FetchLatestAsync()
+    {
+        try
+        {
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
+            var json = await http.GetStringAsync(ManifestUrl);
+            using var doc = JsonDocument.Parse(json);
+            var r = doc.RootElement;
+            var version = r.TryGetProperty("version", out var v) ? v.GetString() : null;
+            if (version == null) return null;
+            return new UpdateInfo(
+                Version: version,
+                DownloadUrl: r.TryGetProperty("download_url", out var d) ? d.GetString() : null,
+                Sha256: r.TryGetProperty("sha256", out var s) ? s.GetString() : null,
+                Notes: r.TryGetProperty("notes", out var n) ? n.GetString() : null);
+        }
+        catch { return null; }
+    }
+
+    /// <summary>
+    /// Downloads the installer (with progress) and verifies its SHA-256.
+    /// Returns the local path on success, null on cancel/failure.
+    /// </summary>
+    public static async Task<string?> DownloadInstallerAsync(Window? owner, UpdateInfo info)
+    {
+        if (string.IsNullOrEmpty(info.DownloadUrl)) return null;
+
+        var tempDir = Path.Combine(Path.GetTempPath(), "GreenPDF");
+        Directory.CreateDirectory(tempDir);
+
+        // Use a unique filename so concurrent processes don't collide on the same file.
+        var fileName = Path.GetFileNameWithoutExtension(Path.GetFileName(new Uri(info.DownloadUrl!).LocalPath));
+        var tempFile = Path.Combine(tempDir, $"{fileName}-{DateTime.UtcNow.Ticks}.exe");
+
+        // Clean up stale installers (older than 1 day) to avoid accumulation
+        foreach (var old in Directory.GetFiles(tempDir, "*.exe"))
+        {
+            try
+            {
+                var age = DateTime.UtcNow - File.GetLastWriteTimeUtc(old);
+                if (age > TimeSpan.FromDays(1))
+                    File.Delete(old);
+            }
+            catch { }
+        }
+
+        var prog = new GreenPDF.Windows.ProgressWindow("Downloading update") { Owner = owner };
+        prog.Show();
+        try
+        {
+            using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
+            using var resp = await http.GetAsync(info.DownloadUrl!, HttpCompletionOption.ResponseHeadersRead, prog.Token);
+            resp.EnsureSuccessStatusCode();
+
+            long total = resp.Content.Headers.ContentLength ?? 0;
+            await using var src = await resp.Content.ReadAsStreamAsync(prog.Token);
+            await using var dst = File.Create(tempFile);
+
+            var buffer = new byte[81920];
+            long readTotal = 0;
+            int read;
+            while ((read = await src.ReadAsync(buffer, prog.Token)) > 0)
+            {
+                await dst.WriteAsync(buffer.AsMemory(0, read), prog.Token);
+                readTotal += read;
+                if (total > 0)
+                    prog.SetProgress((int)(readTotal * 100 / total), 100, $"Downloading update... {readTotal / 1024} KB");
+            }
+            await dst.DisposeAsync();
+            prog.Close();
+
+            // Verify installer integrity when the manifest provides a hash
+            if (!string.IsNullOrEmpty(info.Sha256))
+            {
+                var verifyWin = new GreenPDF.Windows.ProgressWindow("Verifying") { Owner = owner };
+                verifyWin.Show();
+                try
+                {
+                    verifyWin.SetProgress(0, 1, "Verifying SHA-256...");
+                    await using var fs = File.OpenRead(tempFile);
+                    var hash = await SHA256.HashDataAsync(fs, verifyWin.Token);
+                    await fs.DisposeAsync();
+                    var computed = Convert.ToHexString(hash);
+                    verifyWin.Close();
+                    if (!computed.Equals(info.Sha256!, StringComparison.OrdinalIgnoreCase))
+                    {
+                        try { File.Delete(tempFile); } catch { }
+                        MessageBox.Show(owner,
+                            "The downloaded file failed integrity verification and was deleted.\n\n" +
+                            "This may indicate a corrupted or tampered download. Please try again.",
+                            "Verification Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return null;
+                    }
+                }
+                catch (Exception)
+                {
+                    verifyWin.Close();
+                    throw;
+                }
+            }
+
+            // Always verify the installer is signed by the publisher
+            if (!VerifyInstallerSignature(tempFile))
+            {
+                try { File.Delete(tempFile); } catch { }
+                MessageBox.Show(owner,
+                    "The downloaded installer is not signed by BrinoVik and was deleted.\n\n" +
+                    "This may indicate a corrupted or tampered download. Please try again.",
+                    "Verification Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                return null;
+            }
+
+            return tempFile;
+        }
+        catch (OperationCanceledException)
+        {
+            prog.Close();
+            try { File.Delete(tempFile); } catch { }
+            return null;
+        }
+        catch (Exception ex)
+        {
+            prog.Close();
+            try { File.Delete(tempFile); } catch { }
+            MessageBox.Show(owner, "Download failed:\n" + ex.Message, "Download", MessageBoxButton.OK, MessageBoxImage.Error);
+            return null;
+        }
+    }
+
+    /// <summary>True if <paramref name="latest"/> is a newer version than <paramref name="current"/>.</summary>
+    public static bool IsNewer(string latest, string current)
+    {
+        // Compare major.minor.patch only — treat any prerelease suffix as equal
+        // so e.g. "4.0.0-beta1" == "4.0.0" for auto-update purposes.
+        if (!TryParseVersion(latest, out var lv, out var lPre) ||
+            !TryParseVersion(current, out var cv, out var cPre))
+            return latest != current;
+        var cmp = lv.CompareTo(cv);
+        if (cmp != 0) return cmp > 0;
+        // Same version number: newer only if latest is stable and current is prerelease
+        return !lPre && cPre;
+    }
+
+    internal static bool TryParseVersion(string s, out Version v, out bool isPrerelease)
+    {
+        v = new Version(0, 0); isPrerelease = false;
+        if (string.IsNullOrWhiteSpace(s)) return false;
+        s = s.Trim();
+        if (s.StartsWith('v') || s.StartsWith('V')) s = s[1..];
+        int idx = s.IndexOf('-');
+        if (idx >= 0) { isPrerelease = true; s = s[..idx]; }
+        return Version.TryParse(s, out v!);
+    }
+
+    /// <summary>
+    /// Verifies that a file is signed with the publisher's code-signing certificate.
+    /// Checks the certificate thumbprint against the hardcoded publisher thumbprint.
+    /// Returns true if valid, false otherwise.
+    /// </summary>
+    public static bool VerifyInstallerSignature(string path)
+    {
+        try
+        {
+            using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
+            return cert.Thumbprint.Equals(PublisherCertThumbprint, StringComparison.OrdinalIgnoreCase);
+        }
+        catch { return false; }
+    }
+}
