@@ -48,11 +48,14 @@ public sealed class SettingsService
     /// </summary>
     private readonly Dictionary<string, JsonElement> _data = new(System.StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>The settings last loaded, which Reset empties.</summary>
+    private static SettingsService? _loaded;
+
     private SettingsService() { }
 
     public static SettingsService Load()
     {
-        var svc = new SettingsService();
+        var svc = _loaded = new SettingsService();
         try
         {
             if (File.Exists(SettingsPath))
@@ -99,8 +102,9 @@ public sealed class SettingsService
 
     public static bool Reset()
     {
-        // Only deletes the file; a loaded instance still holds its values and would write them
-        // back on Save.
+        // The loaded settings are emptied along with the file, so a later Save can't write the
+        // old values back.
+        _loaded?._data.Clear();
         try { if (File.Exists(SettingsPath)) File.Delete(SettingsPath); return true; }
         catch { return false; }
     }
