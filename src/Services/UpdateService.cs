@@ -151,6 +151,8 @@ public static class UpdateService
     {
         // Compare major.minor.patch only — treat any prerelease suffix as equal
         // so e.g. "4.0.0-beta1" == "4.0.0" for auto-update purposes.
+        // No known latest version (nothing saved yet) is never an update.
+        if (string.IsNullOrWhiteSpace(latest)) return false;
         if (!TryParseVersion(latest, out var lv, out var lPre) ||
             !TryParseVersion(current, out var cv, out var cPre))
             return latest != current;
