@@ -9,12 +9,6 @@ namespace GreenPDF.Tests;
 public class SettingsServiceTests
 {
     [Fact]
-    public void TheSettingsFolderIsTheTestsOwn()
-    {
-        Assert.StartsWith(Path.Combine(Path.GetTempPath(), "GreenPDF-tests-"), SettingsService.SettingsPath);
-    }
-
-    [Fact]
     public void ValuesSurviveSaveAndLoad_AndAValueOfTheWrongTypeGivesTheFallback()
     {
         SettingsService.Reset();

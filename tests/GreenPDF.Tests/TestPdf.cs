@@ -15,6 +15,7 @@ public static class TestPdf
     [ModuleInitializer]
     internal static void IsolateProfile()
     {
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
         string home = NewFolder();
         // GetFolderPath gives an empty path for a folder that doesn't exist.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
@@ -23,9 +24,12 @@ public static class TestPdf
         else GlobalFontSettings.FontResolver = new DejaVuFontResolver();
     }
 
+    /// <summary>Every file of one test run, deleted when the run ends.</summary>
+    private static readonly string Root = Path.Combine(Path.GetTempPath(), "GreenPDF-tests-" + Guid.NewGuid().ToString("N"));
+
     public static string NewFolder()
     {
-        string dir = Path.Combine(Path.GetTempPath(), "GreenPDF-tests-" + Guid.NewGuid().ToString("N"));
+        string dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
     }
