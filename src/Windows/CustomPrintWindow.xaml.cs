@@ -383,6 +383,9 @@ namespace GreenPDF.Windows
                         BitmapSource img = PdfRenderService.RenderPageImage(_pdfPath, sheetPages[item.PageIndex], 96, _password, gray);
                         if (item.Rotated)
                             img = new TransformedBitmap(img, new RotateTransform(90));
+                        // The turned copy is made on this worker thread too, so it is frozen
+                        // before the UI thread draws it.
+                        img.Freeze();
                         list.Add(img);
                     }
                     return list;
