@@ -26,6 +26,8 @@ public static class ConvertService
         try
         {
             int total = PdfRenderService.GetPageCount(pdfPath, password);
+            // Tesseract adds the extension of the output it writes: .pdf or .txt.
+            string format = kind == Kind.PdfOcr ? "pdf" : "txt";
             var pageFiles = new List<string>();
             for (int i = 0; i < total; i++)
             {
@@ -35,16 +37,14 @@ public static class ConvertService
                 await Task.Run(() => File.WriteAllBytes(image,
                     PdfRenderService.RenderPagePng(pdfPath, page, new RenderOptions(Dpi: OcrDpi), password)), token);
 
-                // Tesseract adds the extension of the output it writes: .pdf or .txt.
                 string outBase = Path.Combine(work, $"page{page + 1}");
-                string format = kind == Kind.PdfOcr ? "pdf" : "txt";
                 await RunTesseractAsync(tesseractExe, token, image, outBase, "--dpi", OcrDpi.ToString(),
                                         "-c", "preserve_interword_spaces=1", format);
                 pageFiles.Add(outBase + "." + format);
                 progress?.Invoke(page + 1, total);
             }
-            token.ThrowIfCancellationRequested();
 
+            // A token cancelled after the last page stops Task.Run before any output is written.
             await Task.Run(() =>
             {
                 switch (kind)
