@@ -954,7 +954,7 @@ public partial class MainWindow : Window
 
     private async Task CheckForUpdatesAsync(bool manual)
     {
-        UpdateInfo info = await UpdateService.FetchLatestAsync();
+        UpdateInfo info = await UpdateService.FetchLatestAsync(App.Settings.GetString("update_manifest_url", ""));
         // The check time is recorded even when fetching failed, so a failed automatic check also
         // waits a full interval before retrying.
         App.Settings.Set("update_last_check", DateTimeOffset.UtcNow.ToUnixTimeSeconds());

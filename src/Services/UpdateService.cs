@@ -15,14 +15,15 @@ public static class UpdateService
     private const string PublisherCertThumbprint = "14A7221FEBF96AE83D84444B48BF20304AD71107";
 
     /// <summary>
-    /// Fetches the update manifest. Returns null on network error or parse failure.
+    /// Fetches the update manifest, from <paramref name="manifestUrl"/> when it is set (the
+    /// update_manifest_url setting). Returns null on network error or parse failure.
     /// </summary>
-    public static async Task<UpdateInfo?> FetchLatestAsync()
+    public static async Task<UpdateInfo?> FetchLatestAsync(string? manifestUrl = null)
     {
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-            var json = await http.GetStringAsync(ManifestUrl);
+            var json = await http.GetStringAsync(string.IsNullOrEmpty(manifestUrl) ? ManifestUrl : manifestUrl);
             using var doc = JsonDocument.Parse(json);
             var r = doc.RootElement;
             var version = r.TryGetProperty("version", out var v) ? v.GetString() : null;
