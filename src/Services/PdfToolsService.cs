@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PdfSharp.Pdf.Security;
@@ -272,9 +273,11 @@ namespace GreenPDF.Services
             }
             PdfSecuritySettings sec = dest.SecuritySettings;
             sec.UserPassword    = newPassword;
-            // Without an owner password, the user password doubles as owner, so whoever opens the
-            // file also holds owner rights.
-            sec.OwnerPassword   = ownerPassword ?? newPassword; // owner == user means no extra elevation needed
+            // Without an owner password, the user password doubles as owner only when nothing is
+            // restricted; otherwise a random owner password keeps the limits binding on whoever
+            // opens the file with the user password.
+            sec.OwnerPassword   = ownerPassword ?? (permissions == PdfPermissions.All
+                ? newPassword : Convert.ToHexString(RandomNumberGenerator.GetBytes(16)));
             sec.PermitPrint             = permissions.HasFlag(PdfPermissions.Print);
             // Full-quality printing follows the same Print flag; there is no separate switch.
             sec.PermitFullQualityPrint  = permissions.HasFlag(PdfPermissions.Print);

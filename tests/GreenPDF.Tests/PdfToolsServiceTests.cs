@@ -118,6 +118,13 @@ public class PdfToolsServiceTests
         var sec = doc.SecuritySettings;
         Assert.Equal((true, false, false, false, true),
             (sec.PermitPrint, sec.PermitModifyDocument, sec.PermitExtractContent, sec.PermitAnnotations, sec.PermitFormsFill));
+
+        // Without an owner password, the user password opens the file but gives no owner rights
+        // over the limits, so it can't open it for changes.
+        string limited = Path.Combine(_dir, "limited.pdf");
+        PdfToolsService.SetPassword(src, limited, "user-pw", permissions: PdfPermissions.Print);
+        Assert.Equal([101, 102], TestPdf.Widths(limited, "user-pw"));
+        Assert.Throws<PdfToolsService.PdfPasswordException>(() => PdfToolsService.OpenModify(limited, "user-pw"));
     }
 
     [Fact]
