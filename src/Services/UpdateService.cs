@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
@@ -176,16 +177,62 @@ public static class UpdateService
 
     /// <summary>
     /// Verifies that a file is signed with the publisher's code-signing certificate.
-    /// Checks the certificate thumbprint against the hardcoded publisher thumbprint.
+    /// WinVerifyTrust validates the signature over the file and its certificate chain, then the
+    /// certificate thumbprint is checked against the hardcoded publisher thumbprint.
     /// Returns true if valid, false otherwise.
     /// </summary>
     public static bool VerifyInstallerSignature(string path)
     {
         try
         {
+            if (!IsSignatureValid(path)) return false;
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
             return cert.Thumbprint.Equals(PublisherCertThumbprint, StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
+    }
+
+    /// <summary>True if WinVerifyTrust (Authenticode, no UI) accepts the file's signature.</summary>
+    private static bool IsSignatureValid(string path)
+    {
+        var file = new WinTrustFileInfo { cbStruct = Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = path };
+        IntPtr pFile = Marshal.AllocHGlobal(file.cbStruct);
+        try
+        {
+            Marshal.StructureToPtr(file, pFile, false);
+            // WTD_UI_NONE = 2, WTD_CHOICE_FILE = 1; WINTRUST_ACTION_GENERIC_VERIFY_V2.
+            var data = new WinTrustData { cbStruct = Marshal.SizeOf<WinTrustData>(), dwUIChoice = 2, dwUnionChoice = 1, pFile = pFile };
+            var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+            return WinVerifyTrust(new IntPtr(-1), ref action, ref data) == 0;
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WinTrustFileInfo>(pFile);
+            Marshal.FreeHGlobal(pFile);
+        }
+    }
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid pgActionID, ref WinTrustData pWVTData);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public int cbStruct;
+        public string pcwszFilePath;
+        public IntPtr hFile, pgKnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public int cbStruct;
+        public IntPtr pPolicyCallbackData, pSIPClientData;
+        public int dwUIChoice, fdwRevocationChecks, dwUnionChoice;
+        public IntPtr pFile;
+        public int dwStateAction;
+        public IntPtr hWVTStateData, pwszURLReference;
+        public int dwProvFlags, dwUIContext;
+        public IntPtr pSignatureSettings;
     }
 }
