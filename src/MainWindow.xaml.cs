@@ -202,6 +202,7 @@ public partial class MainWindow : Window
     private void Tabs_MouseDown(object sender, MouseButtonEventArgs e)
     {
         TabItem tab = FindTabItem(e.OriginalSource as DependencyObject);
+        _dragIndex = -1;
         if (tab == null) return;
         // The close button sits inside the tab header, so it is checked after the TabItem lookup.
         // Without that check, a click on it would start a drag instead of closing the tab.
@@ -391,12 +392,14 @@ public partial class MainWindow : Window
         try { StatusSize.Text = FormatSize(new FileInfo(tab.PdfPath).Length); } catch { StatusSize.Text = ""; }
         try
         {
-            // These awaits return on the UI thread, so a tab switch during them can write page or
-            // zoom values for the previous tab.
+            // A tab switch during these awaits starts a newer refresh, so the values are written
+            // only if this tab is still the current one.
             int cur   = await tab.GetCurrentPageAsync();
             int total = await tab.GetTotalPagesAsync();
+            string zoom = await tab.GetZoomTextAsync();
+            if (tab != CurrentTab) return;
             StatusPage.Text = total > 0 ? $"Page {cur} / {total}" : "";
-            StatusZoom.Text = await tab.GetZoomTextAsync();
+            StatusZoom.Text = zoom;
         }
         catch { }
     }
@@ -789,6 +792,8 @@ public partial class MainWindow : Window
         string pw = AskPasswordIfEncrypted(path, "Compress PDF");
         var dlg = new SaveFileDialog { Title = "Save Compressed PDF", Filter = "PDF Files (*.pdf)|*.pdf", FileName = path };
         if (dlg.ShowDialog() != true) return;
+        if (Path.GetFullPath(dlg.FileName) == Path.GetFullPath(path))
+        { MessageBox.Show("Output file cannot overwrite the original file.", "Compress PDF", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
 
         RunToolAsync("Compress PDF",
             p => { PdfToolsService.Compress(path, dlg.FileName, pw, p); return 0; },
