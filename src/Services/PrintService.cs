@@ -271,7 +271,10 @@ namespace GreenPDF.Services
             // at its own start and stays cancelled.
             Cancel();
             _cts = new CancellationTokenSource();
-            Task.Run(() => Run(o, _cts.Token));
+            // The token is read here, so a job that hasn't started yet keeps its own token and
+            // doesn't start at all once cancelled.
+            var token = _cts.Token;
+            Task.Run(() => Run(o, token), token);
         }
 
         public void Cancel() => _cts?.Cancel();
@@ -305,7 +308,11 @@ namespace GreenPDF.Services
                 _doc.PrinterSettings.Duplex = o.Duplex;
                 if (o.PaperSize != null) _doc.DefaultPageSettings.PaperSize = o.PaperSize;
                 _doc.DefaultPageSettings.Landscape = o.Layout.Orientation == PageOrientation.Landscape;
-                _doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
+                // The layout's margins (in inches) become the page margins, so OnPrintPage reads
+                // them back from MarginBounds instead of zero.
+                var l = o.Layout;
+                _doc.DefaultPageSettings.Margins = new Margins((int)Math.Round(l.MarginLeftIn * 100), (int)Math.Round(l.MarginRightIn * 100),
+                    (int)Math.Round(l.MarginTopIn * 100), (int)Math.Round(l.MarginBottomIn * 100));
 
                 // The requested DPI is capped by the printer's maximum.
                 int dpi = Math.Min(o.Dpi, MaxPrinterDpi(o.PrinterName));
