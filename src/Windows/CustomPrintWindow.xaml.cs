@@ -45,6 +45,7 @@ namespace GreenPDF.Windows
         private CancellationTokenSource _previewCts = new();
         private readonly DispatcherTimer _previewDebounce = new();
         private ProgressWindow? _printProgress;
+        private bool _printHandlersAttached;
 
         public CustomPrintWindow(string pdfPath, int currentViewerPage = 1)
         {
@@ -535,21 +536,24 @@ namespace GreenPDF.Windows
                 {
                     Owner = this
                 };
-                // These handlers are attached on every Print click and never removed. The same
-                // _printService sees additional handlers if printing is started again from this
-                // window.
-                _printService.Progress += (done, total, text) => _printProgress?.SetProgress(done, total, text);
-                // Completed may be raised off the UI thread, so closing the progress window and
-                // setting DialogResult are marshalled through the Dispatcher.
-                _printService.Completed += (ok, err) => Dispatcher.Invoke(() =>
+                // The handlers read _printProgress, so they are attached on the first Print click
+                // only; a later click from this window (after a failed job) reuses them.
+                if (!_printHandlersAttached)
                 {
-                    _printProgress?.Close();
-                    _printProgress = null;
-                    if (!ok && err != null)
-                        MessageBox.Show(this, "Print failed:\n" + err, "Print Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                    else if (ok)
-                        DialogResult = true;
-                });
+                    _printHandlersAttached = true;
+                    _printService.Progress += (done, total, text) => _printProgress?.SetProgress(done, total, text);
+                    // Completed may be raised off the UI thread, so closing the progress window and
+                    // setting DialogResult are marshalled through the Dispatcher.
+                    _printService.Completed += (ok, err) => Dispatcher.Invoke(() =>
+                    {
+                        _printProgress?.Close();
+                        _printProgress = null;
+                        if (!ok && err != null)
+                            MessageBox.Show(this, "Print failed:\n" + err, "Print Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        else if (ok)
+                            DialogResult = true;
+                    });
+                }
                 _printProgress.Show();
 
                 // The call is not awaited; the result arrives only through the Completed event.
