@@ -360,7 +360,7 @@ namespace GreenPDF.Services
             var pb = e.PageBounds;       // 100ths of an inch
             var mb = e.MarginBounds;
             // These writes change the caller's Layout object, replacing its paper and margins with
-            // what the driver reports for the current page.
+            // the current page's bounds and margin bounds.
             layoutSettings.PaperWidthIn = pb.Width / 100.0;
             layoutSettings.PaperHeightIn = pb.Height / 100.0;
             layoutSettings.MarginLeftIn = (mb.Left / 100.0) - (e.PageBounds.X / 100.0);
