@@ -1,5 +1,5 @@
-using System.Data;
 using System.Diagnostics;
+using System.Reflection;
 using System.Windows;
 using GreenPDF.Services;
 
@@ -12,7 +12,7 @@ public partial class App : Application
     /// Drops any "+metadata" suffix from the informational version. For example, "1.2.3+abc"
     /// becomes "1.2.3". Without the attribute, it falls back to "0.0.0".
     /// </summary>
-    public static readonly string AppVersion = System.Reflection.CustomAttributeExtensions.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(System.Reflection.Assembly.GetExecutingAssembly())
+    public static readonly string AppVersion = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                                                   ?.InformationalVersion?.Split('+')[0] ?? "0.0.0";
     public static SettingsService Settings { get; private set; } = null!;
     public static SingleInstanceService SingleInstance { get; private set; } = null!;
@@ -32,7 +32,7 @@ public partial class App : Application
         // Handle thumbnail server mode (hidden background process for multi-file PDF thumbnails)
         if (e.Args.Any(a => a.Equals("--thumbnail-server", StringComparison.OrdinalIgnoreCase)))
         {
-            GreenPDF.ShellPreview.ThumbnailServer.Run();
+            ShellPreview.ThumbnailServer.Run();
             Shutdown();
             return;
         }
@@ -181,7 +181,7 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Called when a PdfTabView fails to initialise. Unless software rendering is already on,
+    /// Called when a PdfViewerTab fails to initialise. Unless software rendering is already on,
     /// switches to it and restarts the app once.
     /// </summary>
     public static void HandleWebView2Failure(Exception ex)

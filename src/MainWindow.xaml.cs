@@ -255,7 +255,7 @@ public partial class MainWindow : Window
         {
             // Only a button named CloseBtn from the header template counts, so other buttons
             // inside a tab do not close it.
-            if (d is Button b && ((FrameworkElement)b).Name == "CloseBtn") return b;
+            if (d is Button b && b.Name == "CloseBtn") return b;
             d = VisualTreeHelper.GetParent(d);
         }
         return null;

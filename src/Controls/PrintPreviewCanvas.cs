@@ -31,7 +31,7 @@ public class PrintPreviewCanvas : FrameworkElement
 
     protected override void OnRender(System.Windows.Media.DrawingContext dc)
     {
-        var bg = new System.Windows.Rect(new System.Windows.Point(0, 0), RenderSize);
+        var bg = new Rect(new Point(0, 0), RenderSize);
         dc.DrawRectangle(
             new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(250, 250, 250)),
             null, bg);
@@ -49,12 +49,12 @@ public class PrintPreviewCanvas : FrameworkElement
         double Py(double inch) => oy + inch * scale;
 
         var shadow = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(80, 180, 180, 180));
-        dc.DrawRectangle(shadow, null, new System.Windows.Rect(ox + 5, oy + 5, sw, sh));
+        dc.DrawRectangle(shadow, null, new Rect(ox + 5, oy + 5, sw, sh));
         dc.DrawRectangle(System.Windows.Media.Brushes.White, new System.Windows.Media.Pen(
             new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(187, 187, 187)), 1),
-            new System.Windows.Rect(ox, oy, sw, sh));
+            new Rect(ox, oy, sw, sh));
 
-        var printableRect = new System.Windows.Rect(Px(sheet.PrintableX), Py(sheet.PrintableY),
+        var printableRect = new Rect(Px(sheet.PrintableX), Py(sheet.PrintableY),
             sheet.PrintableW * scale, sheet.PrintableH * scale);
         var dashed = new System.Windows.Media.Pen(
             new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(140, 158, 158, 158)), 0.75)
@@ -65,8 +65,8 @@ public class PrintPreviewCanvas : FrameworkElement
         for (int i = 0; i < sheet.Items.Count; i++)
         {
             var it = sheet.Items[i];
-            var r = new System.Windows.Rect(Px(it.X), Py(it.Y), Math.Max(0, it.Width * scale), Math.Max(0, it.Height * scale));
-            var cell = new System.Windows.Rect(Px(it.CellX), Py(it.CellY), it.CellW * scale, it.CellH * scale);
+            var r = new Rect(Px(it.X), Py(it.Y), Math.Max(0, it.Width * scale), Math.Max(0, it.Height * scale));
+            var cell = new Rect(Px(it.CellX), Py(it.CellY), it.CellW * scale, it.CellH * scale);
             dc.PushClip(new System.Windows.Media.RectangleGeometry(cell));
             if (images != null && i < images.Count && images[i] is { } image)
                 dc.DrawImage(image, r);

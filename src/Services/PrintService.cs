@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.IO;
 using System.Linq;
-using GreenPDF.Services;
 
 namespace GreenPDF.Services
 {
@@ -235,7 +234,6 @@ namespace GreenPDF.Services
                 var settings = new PrinterSettings { PrinterName = printerName };
                 var match = settings.PaperSizes.Cast<PaperSize>().FirstOrDefault(p => p.PaperName == paper.PaperName) ?? paper;
                 var doc = new PrintDocument { PrinterSettings = settings, DefaultPageSettings = { PaperSize = match } };
-                _ = doc.DefaultPageSettings.HardMarginX;
                 // PrintableArea and PaperSize are in hundredths of an inch; right and bottom are
                 // whatever is left of the paper outside the printable rectangle.
                 var area = doc.DefaultPageSettings.PrintableArea; // 1/100 inch from print document; adjust below

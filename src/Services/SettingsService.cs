@@ -7,7 +7,7 @@ namespace GreenPDF.Services;
 public sealed class SettingsService
 {
     public static readonly string ConfigDir = Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "GreenPDF");
     public static readonly string SettingsPath = Path.Combine(ConfigDir, "greenpdf_settings.json");
 
@@ -22,7 +22,7 @@ public sealed class SettingsService
         try
         {
             // Migrate flat files out of the profile dir into ConfigDir.
-            var profile = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+            var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             // Both old settings names map to one target; the first that exists wins, and the
             // second is then skipped because the target already exists.
             var legacy = new[]
@@ -46,7 +46,7 @@ public sealed class SettingsService
     /// <summary>
     /// Keys match without regard to case, so "Theme" and "theme" are the same setting.
     /// </summary>
-    private readonly Dictionary<string, JsonElement> _data = new(System.StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, JsonElement> _data = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The settings last loaded, which Reset empties.</summary>
     private static SettingsService? _loaded;
@@ -117,7 +117,7 @@ public static class SmallJsonFile
     {
         try
         {
-            var path = Path.Combine(Services.SettingsService.ConfigDir, fileName);
+            var path = Path.Combine(SettingsService.ConfigDir, fileName);
             if (!File.Exists(path)) return null;
             using var doc = JsonDocument.Parse(File.ReadAllText(path));
             // A value that is not a JSON string makes GetString throw, which gives null.
@@ -130,8 +130,8 @@ public static class SmallJsonFile
     {
         try
         {
-            var path = Path.Combine(Services.SettingsService.ConfigDir, fileName);
-            Directory.CreateDirectory(Services.SettingsService.ConfigDir);
+            var path = Path.Combine(SettingsService.ConfigDir, fileName);
+            Directory.CreateDirectory(SettingsService.ConfigDir);
             // Replaces the whole file, so each file holds just one key.
             File.WriteAllText(path, JsonSerializer.Serialize(new Dictionary<string, string?> { [key] = value }));
         }

@@ -65,7 +65,7 @@ public static class UpdateService
             catch { }
         }
 
-        var prog = new GreenPDF.Windows.ProgressWindow("Downloading update") { Owner = owner };
+        var prog = new ProgressWindow("Downloading update") { Owner = owner };
         prog.Show();
         try
         {
@@ -93,7 +93,7 @@ public static class UpdateService
             // Verify installer integrity when the manifest provides a hash
             if (!string.IsNullOrEmpty(info.Sha256))
             {
-                var verifyWin = new GreenPDF.Windows.ProgressWindow("Verifying") { Owner = owner };
+                var verifyWin = new ProgressWindow("Verifying") { Owner = owner };
                 verifyWin.Show();
                 try
                 {

@@ -90,7 +90,7 @@ namespace GreenPDF.Windows
                 return;
             }
 
-            string? saved = Services.SmallJsonFile.ReadString(LastPrinterFile, "printer_name");
+            string? saved = SmallJsonFile.ReadString(LastPrinterFile, "printer_name");
             int idx = saved != null ? PrinterCombo.Items.IndexOf(saved) : -1;
             PrinterCombo.SelectedIndex = idx >= 0 ? idx : 0;
 

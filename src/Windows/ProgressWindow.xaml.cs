@@ -5,8 +5,8 @@ namespace GreenPDF.Windows
 {
     public partial class ProgressWindow : Window
     {
-        private readonly System.Threading.CancellationTokenSource _cts = new();
-        public System.Threading.CancellationToken Token => _cts.Token;
+        private readonly CancellationTokenSource _cts = new();
+        public CancellationToken Token => _cts.Token;
 
         public ProgressWindow(string title)
         {
