@@ -45,7 +45,6 @@ namespace GreenPDF.Windows
         private CancellationTokenSource _previewCts = new();
         private readonly DispatcherTimer _previewDebounce = new();
         private ProgressWindow? _printProgress;
-        private bool _printHandlersAttached;
 
         public CustomPrintWindow(string pdfPath, int currentViewerPage = 1)
         {
@@ -63,6 +62,21 @@ namespace GreenPDF.Windows
             };
 
             LoadPrinters();
+
+            // The handlers read _printProgress, which each Print click replaces, so they are
+            // attached once here; a later click from this window (after a failed job) reuses them.
+            _printService.Progress += (done, total, text) => _printProgress?.SetProgress(done, total, text);
+            // Completed may be raised off the UI thread, so closing the progress window and
+            // setting DialogResult are marshalled through the Dispatcher.
+            _printService.Completed += (ok, err) => Dispatcher.Invoke(() =>
+            {
+                _printProgress?.Close();
+                _printProgress = null;
+                if (!ok && err != null)
+                    MessageBox.Show(this, "Print failed:\n" + err, "Print Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                else if (ok)
+                    DialogResult = true;
+            });
 
             Loaded += async (_, _) => await InitDocumentAsync();
             Closed += (_, _) =>
@@ -536,24 +550,6 @@ namespace GreenPDF.Windows
                 {
                     Owner = this
                 };
-                // The handlers read _printProgress, so they are attached on the first Print click
-                // only; a later click from this window (after a failed job) reuses them.
-                if (!_printHandlersAttached)
-                {
-                    _printHandlersAttached = true;
-                    _printService.Progress += (done, total, text) => _printProgress?.SetProgress(done, total, text);
-                    // Completed may be raised off the UI thread, so closing the progress window and
-                    // setting DialogResult are marshalled through the Dispatcher.
-                    _printService.Completed += (ok, err) => Dispatcher.Invoke(() =>
-                    {
-                        _printProgress?.Close();
-                        _printProgress = null;
-                        if (!ok && err != null)
-                            MessageBox.Show(this, "Print failed:\n" + err, "Print Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                        else if (ok)
-                            DialogResult = true;
-                    });
-                }
                 _printProgress.Show();
 
                 // The call is not awaited; the result arrives only through the Completed event.
